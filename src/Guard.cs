@@ -99,6 +99,8 @@ namespace SODInputSoftlockFix
         private static float lastMissAt = -999f;
         private static bool unityInputUsable = true;
         private static float lastHardReset = -999f;
+        // Set when a keyboard reset of ours turned native keyboard support off, so FixRewired leaves it off.
+        private static bool resetTurnedNativeKeyboardOff;
 
         /// <summary>
         /// -1 means no refresh is pending. Zero or more is a countdown in frames that Update
@@ -617,6 +619,7 @@ namespace SODInputSoftlockFix
             // Unity's keyboard input; otherwise reset Rewired entirely.
             if (native)
             {
+                resetTurnedNativeKeyboardOff = true;
                 config.nativeKeyboardSupport = false;
             }
             else
@@ -663,6 +666,69 @@ namespace SODInputSoftlockFix
 
             FixRewired(false);
             Log.LogInfo("[Fix] Rewired Player references updated and saved controls reloaded.\n" + Snapshot());
+        }
+
+        // Keeps Rewired's side of keyboard and mouse: player 0 holding both with their maps
+        // enabled, the game reading the current player 0, and native keyboard support on.
+        private static void FixRewired(bool force)
+        {
+            if (!ReInput.isReady) return;
+            Rewired.Player player = ReInput.players.GetPlayer(0);
+            if (player == null) return;
+
+            if (!player.controllers.hasKeyboard || !player.controllers.hasMouse)
+            {
+                Log.LogInfo($"[Fix] Rewired player 0 had lost its devices (hasKeyboard={player.controllers.hasKeyboard}, " +
+                    $"hasMouse={player.controllers.hasMouse}). Keyboard and mouse assigned again.");
+                player.controllers.hasKeyboard = true;
+                player.controllers.hasMouse = true;
+            }
+
+            EnableMaps(player, ControllerType.Keyboard, keyboardMaps, force);
+            EnableMaps(player, ControllerType.Mouse, mouseMaps, force);
+
+            // A null or stale player (an old Player object after a Rewired reset) reads no input.
+            InputController ic = InputController.Instance;
+            if (ic != null && (ic.player == null || ic.player.Pointer != player.Pointer))
+            {
+                Log.LogInfo($"[Fix] InputController.player was {(ic.player == null ? "null" : "a stale Rewired Player")}. " +
+                    "Pointed it at Rewired's current player 0.");
+                ic.player = player;
+            }
+
+            // HardResetKeyboard turns it off on purpose; only an accidental switch-off is undone.
+            ReInput.ConfigHelper config = ReInput.configuration;
+            if (!config.nativeKeyboardSupport && !resetTurnedNativeKeyboardOff)
+            {
+                Log.LogInfo("[Fix] Rewired nativeKeyboardSupport was off, which leaves the keyboard dead. Turned it back on.");
+                config.nativeKeyboardSupport = true;
+            }
+        }
+
+        /// <summary>
+        /// Scans categories 0 through 31 in layout 0 like Snapshot. Maps of one kind are
+        /// re-enabled when none of them is on; when forced, every disabled one is.
+        /// </summary>
+        private static void EnableMaps(Rewired.Player player, ControllerType type,
+            Il2CppSystem.Collections.Generic.List<ControllerMap> buffer, bool force)
+        {
+            List<ControllerMap> maps = new List<ControllerMap>();
+            for (int category = 0; category < 32; ++category)
+            {
+                buffer.Clear();
+                player.controllers.maps.GetMapsInCategory(type, 0, category, buffer);
+                for (int i = 0; i < buffer.Count; ++i) maps.Add(buffer[i]);
+            }
+            if (!force && maps.Exists(m => m.enabled)) return;
+
+            int enabled = 0;
+            foreach (ControllerMap map in maps)
+            {
+                if (map.enabled) continue;
+                map.enabled = true;
+                ++enabled;
+            }
+            if (enabled > 0) Log.LogInfo($"[Fix] {enabled} disabled Rewired {type} map(s) of player 0 re-enabled.");
         }
 
         private static void WatchEscape(float now)

@@ -41,6 +41,13 @@ namespace SODInputSoftlockFix
         public static bool ShiftDown => IsDown(0x10) || IsDown(0xA0) || IsDown(0xA1);
         public static bool AltDown => IsDown(0x12) || IsDown(0xA4) || IsDown(0xA5);
 
+        // Wine and Proton load their own ntdll.dll, the only one that exports wine_get_version.
+        private static bool DetectWine()
+        {
+            IntPtr ntdll = GetModuleHandle("ntdll.dll");
+            return ntdll != IntPtr.Zero && GetProcAddress(ntdll, "wine_get_version") != IntPtr.Zero;
+        }
+
         // Compares process ids, not window titles.
         public static bool IsGameForeground()
         {

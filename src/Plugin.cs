@@ -9,7 +9,7 @@ using UnityEngine;
 namespace SODInputSoftlockFix
 {
     [BepInPlugin(GUID, NAME, VERSION)]
-    public class Plugin : BasePlugin
+    public partial class Plugin : BasePlugin
     {
         public const string GUID = "com.selvovik.sod.inputsoftlockfix";
         public const string NAME = "SOD Input Softlock Fix";
@@ -45,7 +45,12 @@ namespace SODInputSoftlockFix
             Guard.Init();
 
             // Persistent host object whose component drives the guard every frame.
-            ClassInjector.RegisterTypeInIl2Cpp<InputSoftlockGuard>();
+            // Registering the same type twice in IL2CPP fails, so registration is skipped when it
+            // is already there.
+            if (!ClassInjector.IsTypeRegisteredInIl2Cpp<InputSoftlockGuard>())
+            {
+                ClassInjector.RegisterTypeInIl2Cpp<InputSoftlockGuard>();
+            }
             GameObject host = new GameObject("SOD.InputSoftlockFix");
             UnityEngine.Object.DontDestroyOnLoad(host);
             // Hidden and never saved or unloaded, so scene changes and scene cleanup do not remove
@@ -53,7 +58,9 @@ namespace SODInputSoftlockFix
             host.hideFlags = HideFlags.HideAndDontSave;
             host.AddComponent<InputSoftlockGuard>();
 
-            Logger.LogInfo("Input softlock guards active. Emergency repair: " + EmergencyHotkey.Value);
+            // Reports whether Wine was detected because the Steam keyboard safety net waits much
+            // longer there.
+            Logger.LogInfo("Input softlock guards active. Emergency repair: " + EmergencyHotkey.Value + $". Proton/Wine={Native.IsWine}");
         }
 
         private void BindConfig()
