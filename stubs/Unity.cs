@@ -24,7 +24,8 @@ namespace UnityEngine
 
     public static class Engine
     {
-        internal static readonly List<GameObject> Live = new List<GameObject>();
+        /// <summary>The live GameObjects; one removed from here is destroyed.</summary>
+        public static readonly List<GameObject> Live = new List<GameObject>();
         private static string drawn = "";
 
         /// <summary>Advances the clock by <paramref name="seconds"/> and runs one frame.</summary>
@@ -65,11 +66,6 @@ namespace UnityEngine
 
         // There are no scene loads here, so every object already outlives them.
         public static void DontDestroyOnLoad(Object target) { }
-
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject go) Engine.Live.Remove(go);
-        }
     }
 
     public sealed class GameObject : Object
