@@ -281,6 +281,14 @@ public class JobTests : GameTest
         Hold(K, true);
         Run(0.1f);
         Assert.Equal(1, Count("[Emergency] Ctrl+Shift+K."));
+        Hold(K, false);
+        Run(0.1f);
+
+        Restart("EmergencyHotkey", "alt + home");
+        Hold(0x12, true);
+        Hold(0x24, true);
+        Run(0.1f);
+        Assert.Equal(1, Count("[Emergency] alt + home."));
     }
 
     [Fact]
