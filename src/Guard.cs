@@ -99,7 +99,8 @@ namespace SODInputSoftlockFix
         private static float lastMissAt = -999f;
         private static bool unityInputUsable = true;
         private static float lastHardReset = -999f;
-        // Set when a keyboard reset of ours turned native keyboard support off, so FixRewired leaves it off.
+        // Set when a keyboard reset of ours turned native keyboard support off, so FixRewired leaves
+        // it off until it is on again.
         private static bool resetTurnedNativeKeyboardOff;
 
         /// <summary>
@@ -696,9 +697,14 @@ namespace SODInputSoftlockFix
                 ic.player = player;
             }
 
-            // HardResetKeyboard turns it off on purpose; only an accidental switch-off is undone.
+            // HardResetKeyboard turns it off on purpose, which stands until it is turned on again;
+            // only an accidental switch-off is undone.
             ReInput.ConfigHelper config = ReInput.configuration;
-            if (!config.nativeKeyboardSupport && !resetTurnedNativeKeyboardOff)
+            if (config.nativeKeyboardSupport)
+            {
+                resetTurnedNativeKeyboardOff = false;
+            }
+            else if (!resetTurnedNativeKeyboardOff)
             {
                 Log.LogInfo("[Fix] Rewired nativeKeyboardSupport was off, which leaves the keyboard dead. Turned it back on.");
                 config.nativeKeyboardSupport = true;
