@@ -1,10 +1,5 @@
 using System;
 using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using BepInEx.Unity.IL2CPP;
-using Il2CppInterop.Runtime.Injection;
 
 namespace SODInputSoftlockFix
 {
