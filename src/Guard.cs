@@ -470,7 +470,9 @@ namespace SODInputSoftlockFix
                 {
                     popupStillSince = -1f;
                 }
-                else if (float.IsNaN(popupLastProgress) || Mathf.Abs(progress - popupLastProgress) > 0.0001f)
+                // A popup that freezes at the value it had before it got stuck starts the timer too.
+                else if (float.IsNaN(popupLastProgress) || Mathf.Abs(progress - popupLastProgress) > 0.0001f
+                         || (popupStillSince < 0f && !force))
                 {
                     popupStillSince = now;
                 }

@@ -161,6 +161,10 @@ public class JobTests : GameTest
         Assert.Equal(0.5f, Popup.appearProgress);
         Run(0.2f);
         Assert.Equal(1f, Popup.appearProgress);
+        // Hidden while still at 1, the value it had when shown: frozen from its first frame.
+        Popup.active = false;
+        Run(3.1f);
+        Assert.Equal(0f, Popup.appearProgress);
 
         GameObject screen = new GameObject("Controls");
         SimpleControlRemappingSOD.Instance = screen.AddComponent<SimpleControlRemappingSOD>();
