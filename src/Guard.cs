@@ -451,11 +451,11 @@ namespace SODInputSoftlockFix
 
             // -- InteractionController input cooldown: a value above one second is
             // reset right away; when forced, any remaining cooldown is cleared.
-            InteractionController slic = InteractionController.Instance;
-            if (slic != null && (slic.inputCooldown > 1f || (force && slic.inputCooldown > 0f)))
+            InteractionController interaction = InteractionController.Instance;
+            if (interaction != null && (interaction.inputCooldown > 1f || (force && interaction.inputCooldown > 0f)))
             {
-                Log.LogInfo($"[Fix] InteractionController.inputCooldown was {slic.inputCooldown:0.00}. Reset to 0.");
-                slic.inputCooldown = 0f;
+                Log.LogInfo($"[Fix] InteractionController.inputCooldown was {interaction.inputCooldown:0.00}. Reset to 0.");
+                interaction.inputCooldown = 0f;
             }
 
             // -- popup animation that stopped progressing for three seconds gets finished
@@ -805,9 +805,9 @@ namespace SODInputSoftlockFix
                     reasons.Add($"popup animating (active={popup.active}, appearProgress={popup.appearProgress:0.000})");
             }
 
-            InteractionController slic = InteractionController.Instance;
-            if (slic != null && slic.inputCooldown > 0f)
-                reasons.Add($"inputCooldown={slic.inputCooldown:0.000}");
+            InteractionController interaction = InteractionController.Instance;
+            if (interaction != null && interaction.inputCooldown > 0f)
+                reasons.Add($"inputCooldown={interaction.inputCooldown:0.000}");
 
             SimpleControlRemappingSOD remap = SimpleControlRemappingSOD.Instance;
             if (remap != null && remap.listeningForRemap) reasons.Add("key remapper listening");
@@ -982,11 +982,11 @@ namespace SODInputSoftlockFix
                 InputController ic = InputController.Instance;
                 // True when the game has no player to compare against, or when it holds the same
                 // native object as Rewired's player 0.
-                bool gameCheckingIndex0 = ic == null || ic.player == null
+                bool gameUsesCurrentPlayer = ic == null || ic.player == null
                     || ic.player.Pointer == p.Pointer;
                 return $"hasKeyboard={p.controllers.hasKeyboard}, hasMouse={p.controllers.hasMouse}, " +
                     $"keyboard.GetAnyButton={ReInput.controllers.Keyboard.GetAnyButton()}, player.GetAnyButton={p.GetAnyButton()}, " +
-                    $"gameUsesCurrentPlayer={gameCheckingIndex0}, nativeKeyboard={cfg.nativeKeyboardSupport}, " +
+                    $"gameUsesCurrentPlayer={gameUsesCurrentPlayer}, nativeKeyboard={cfg.nativeKeyboardSupport}, " +
                     $"joysticks={ReInput.controllers.joystickCount}";
             });
             Line("keyboard maps", () =>
