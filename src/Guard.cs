@@ -135,7 +135,7 @@ namespace SODInputSoftlockFix
             // of zero, which is exactly when a softlock tends to show.
             float now = Time.unscaledTime;
 
-            Safe("startup", () => { LogStartupOnce(); });
+            Safe("startup", LogStartupOnce);
             Safe("hotkey", () => CheckHotkey(now));
 
             if (Plugin.WatchKeyboardDevice.Value)
@@ -243,7 +243,7 @@ namespace SODInputSoftlockFix
             }
 
             // Under Proton/Wine the keyboard is given much longer to close by itself.
-            float need = Native.IsWine ? 60f : 0f + 0.25f;
+            float need = Native.IsWine ? 60f : 0.25f;
             // When forced, the fix applies at once, ignoring the wait.
             if (!force && now - steamLockSince < need) return;
 
@@ -614,7 +614,7 @@ namespace SODInputSoftlockFix
 
             // HardResetKeyboard assumes ReInput is ready. The watchdog only calls it after
             // checking isReady.
-            Rewired.ReInput.ConfigHelper config = ReInput.configuration;
+            ReInput.ConfigHelper config = ReInput.configuration;
             bool native = config.nativeKeyboardSupport;
             Log.LogWarning($"[Fix] Reinitializing Rewired ({reason}). nativeKeyboardSupport={native}.");
 
@@ -887,7 +887,7 @@ namespace SODInputSoftlockFix
                          "Input repair applied. If the keyboard still does not respond, press " + hotkey.Text + " twice."), 6f);
             }
 
-            Log.LogInfo($"[Emergency] State AFTER repair:\n" + Snapshot());
+            Log.LogInfo("[Emergency] State AFTER repair:\n" + Snapshot());
         }
 
         // Game left in controller mode with no controller connected: switch back
