@@ -476,7 +476,7 @@ namespace SODInputSoftlockFix
                 {
                     popupStillSince = now;
                 }
-                else if (force || (popupStillSince >= 0f && now - popupStillSince >= 3f))
+                else if (force || now - popupStillSince >= 3f)
                 {
                     Log.LogInfo($"[Fix] Popup animation frozen (active={pop.active}, appearProgress={progress:0.000}). Finished it.");
                     pop.appearProgress = pop.active ? 1f : 0f;
